@@ -26,13 +26,14 @@ static int scan(struct dirent ***list)
 {
     const char *dir = getenv("FTD2XX_DIR");
     int n = dir ? scandir(dir, list, visible, by_name) : -1;
+    if (n < 0) *list = NULL;
     return n < 0 ? 0 : n;
 }
 
 static void drop(struct dirent **list, int n)
 {
     for (int i = 0; i < n; i++) free(list[i]);
-    if (n) free(list);
+    free(list);
 }
 
 static off_t size(Adapter *a)
