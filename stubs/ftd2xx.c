@@ -68,9 +68,10 @@ DWORD FT_GetDeviceInfoDetail(DWORD index, DWORD *flags, DWORD *type, DWORD *id, 
 DWORD FT_OpenEx(const char *serial, DWORD flags, void **handle)
 {
     const char *dir = getenv("FTD2XX_DIR");
+    if (!dir) return FT_DEVICE_NOT_FOUND;
     Adapter *a = calloc(1, sizeof *a);
-    snprintf(a->path, sizeof a->path, "%s/%s", dir ? dir : "", serial);
-    a->fd = dir ? open(a->path, O_RDWR | O_APPEND) : -1;
+    snprintf(a->path, sizeof a->path, "%s/%s", dir, serial);
+    a->fd = open(a->path, O_RDWR | O_APPEND);
     if (a->fd < 0) { free(a); return FT_DEVICE_NOT_FOUND; }
     *handle = a;
     return FT_OK;

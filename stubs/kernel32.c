@@ -21,9 +21,10 @@ void *LoadLibrary(const uint16_t *path)
     }
     name[n] = 0;
     Dl_info self;
+    const char *slash;
     /* A bare name is looked for first in the folder this library was loaded from. */
-    if (!strchr(name, '/') && dladdr((void *)LoadLibrary, &self) && strrchr(self.dli_fname, '/')) {
-        int dir = strrchr(self.dli_fname, '/') - self.dli_fname + 1;
+    if (!strchr(name, '/') && dladdr((void *)LoadLibrary, &self) && (slash = strrchr(self.dli_fname, '/'))) {
+        int dir = slash - self.dli_fname + 1;
         memcpy(full, self.dli_fname, dir);
         strcpy(full + dir, name);
         void *h = dlopen(full, RTLD_NOW);
