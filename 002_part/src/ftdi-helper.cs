@@ -303,9 +303,9 @@ internal static class FtdiHelper
             uint want = Math.Min(n, (uint)buf.Length);
             uint rc;
             // The open flag is checked again under the lock because a close may have run between
-            // the queue check and this read; the fake status 1 then ends the loop the same way a
-            // driver failure does.
-            lock (dllLock) rc = open ? pRead(handle, buf, want, out got) : 1u;
+            // the queue check and this read; nothing is then read and the loop ends at its running
+            // check.
+            lock (dllLock) rc = open ? pRead(handle, buf, want, out got) : FT_OK;
             if (rc != 0)
             {
                 // The adapter fell (unplug / driver removal): tell the engine
@@ -377,9 +377,9 @@ internal static class FtdiHelper
 
     static void Bind()
     {
-        // Binding happens once; if an export is missing, lib stays set while some delegates stay
-        // null.
-        if (lib != IntPtr.Zero) return;
+        // Binding happens once every export is found; if an export is missing, each later bind
+        // fails the same way.
+        if (pRead != null) return;
         lib = Ipc.LoadLibrary("ftd2xx.dll");
         if (lib == IntPtr.Zero) throw new Exception("FTD2XX_MISSING " + Marshal.GetLastWin32Error());
         pCreate = Ipc.Fn<FnCreateInfoList>(lib, "FT_CreateDeviceInfoList");
