@@ -282,7 +282,7 @@ internal static class FtdiHelper
         uint outlen;
         lock (dllLock) Chk(pWrite(handle, data, (uint)data.Length, out outlen), "FT_Write");
         // The number of bytes the driver accepted may be less than the length sent.
-        return (uint)outlen;
+        return outlen;
     }
 
     static void ReadLoop()
@@ -306,7 +306,7 @@ internal static class FtdiHelper
             // the queue check and this read; nothing is then read and the loop ends at its running
             // check.
             lock (dllLock) rc = open ? pRead(handle, buf, want, out got) : FT_OK;
-            if (rc != 0)
+            if (rc != FT_OK)
             {
                 // The adapter fell (unplug / driver removal): tell the engine
                 // why, then exit.
