@@ -35,7 +35,6 @@ internal static class Ipc
             if (line.Trim().Length == 0) continue;
             Dictionary<string, object> req;
             try { req = Json.Deserialize<Dictionary<string, object>>(line); }
-
             catch { continue; }
             // The id is echoed as received, null if absent, so the host can match replies that
             // share stdout with unsolicited events.
@@ -109,7 +108,7 @@ internal static class Ipc
                 r.BaseStream.Seek(0x3c, SeekOrigin.Begin);
                 r.BaseStream.Seek(r.ReadInt32() + 4, SeekOrigin.Begin);
                 ushort m = r.ReadUInt16();
-                if (m == 0x014C) return 32;   // 0x8664 = 34404 -> 64
+                if (m == 0x014C) return 32;
                 if (m == 0x8664) return 64;
                 // Any other machine type, or a file too short or unreadable, gives 0.
                 return 0;
